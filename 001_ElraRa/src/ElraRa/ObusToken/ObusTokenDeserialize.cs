@@ -1,0 +1,29 @@
+using ElraRa.Models.Services;
+using System.Threading.Tasks;
+namespace ElraRa.ObusToken
+{
+    public class ObusTokenDeserialize
+    {
+        public async Task<ObusTokenV2UserData> DeserializeUser(string t)
+        {
+            ObusTokenV2UserData resultado = null;
+
+            try{
+                if(t.Length>0){
+                     var tokenSinBearer = t.ToString().Substring("bearer ".Length);
+                    string t1 = tokenSinBearer;
+
+                   
+                    ObusTokenV2ClientData client = ObusTokenV2ClientDataProvider.Get(t1);
+
+                    
+                    ObusTokenV2UserData user = ObusTokenV2UserDataProvider.Get(t1);
+                    resultado = user;
+                }
+            }catch{
+                
+            }
+            return resultado;
+        }
+    }
+}
