@@ -331,7 +331,7 @@ namespace ElraRa
 
 
         // POST raw JSON
-        private static (bool ok, int status, string resp) PostJson(string url, string json, string jwt)
+        internal static (bool ok, int status, string resp) PostJson(string url, string json, string jwt)
         {
 
             try

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.IO.Pipes;
 using System.Net.Http;
@@ -66,7 +67,7 @@ namespace ElraRa
         /// Both decryption calls must use this same key, or the stored token and connection string
         /// read back as invalid.
         /// </summary>
-        const string secret = "<encryption-key>";
+        internal const string secret = "<encryption-key>";
 
         static int WM_QUERYENDSESSION = 0x0011; // Código del mensaje de Windows para cerrar la sesión
 
@@ -141,13 +142,13 @@ namespace ElraRa
         // OK movidos de 7_Cajas
         public string _pathJsonCajasOk = @"C:\PeldarexDTE\Offline\9_JsonCajasAlmacenOk";
 
-        private string _globalConnection = Helper.ConstruirCadenaConexion("<password>", "dbserver.example,5001", "facturas", "<user>");
+        private string _globalConnection = Helper.ConstruirCadenaConexion("<password>", ConfigurationManager.AppSettings["servidorGlobal"] ?? "dbserver.example,5001", "facturas", "<user>");
         private string token = null;
         private string cadenaConexion = null;
         private int intervalInSeconds = 60;
-        private string apiUrl = "https://api.example/peldarex/facturacion/dteoffline/emitir";
+        private string apiUrl = ConfigurationManager.AppSettings["apiUrl"] ?? "https://api.example/peldarex/facturacion/dteoffline/emitir";
         private bool envioJson = false;
-        private string apiBaseCajas = "https://api.example/peldarex/autoservicio";
+        private string apiBaseCajas = ConfigurationManager.AppSettings["apiBaseCajas"] ?? "https://api.example/peldarex/autoservicio";
         private volatile bool _advertenciaActiva = false;
         private volatile bool _envioIniciado = false;
 
@@ -631,6 +632,7 @@ namespace ElraRa
 
             DetenerAdvertenciaConfig();
             _envioIniciado = false;
+            FuncGlobales.DetenerMonitores();
 
             MasterConnectionsHandler.SaveAllLogConnections(_pathLogConnectionsMasterDb, _dictMastersConnections ?? new Dictionary<string, string>());
 
@@ -1230,6 +1232,7 @@ namespace ElraRa
 
                         SqlCommand command = new SqlCommand(query, connection);
                         command.CommandType = CommandType.Text;
+                        command.Parameters.AddWithValue("@rut", Encrypter.Descifrar(cypherRut));
 
                         object n = command.ExecuteScalar();
                         if (int.TryParse(n.ToString(), out int results))
@@ -1285,6 +1288,8 @@ namespace ElraRa
 
                         SqlCommand command = new SqlCommand(query, connection);
                         command.CommandType = CommandType.Text;
+                        command.Parameters.AddWithValue("@tipo", offlineDataDto.TipoDte);
+                        command.Parameters.AddWithValue("@folio", offlineDataDto.Folio);
 
                         int n = command.ExecuteNonQuery();
 
@@ -1338,6 +1343,7 @@ namespace ElraRa
 
                         using (SqlCommand command = new SqlCommand(query, connection))
                         {
+                            command.Parameters.AddWithValue("@rut", Encrypter.Descifrar(dto.A));
                             command.Parameters.AddWithValue("@tipo_sii", dto.TipoDte);
                             command.Parameters.AddWithValue("@numdoc", dto.Folio);
                             command.Parameters.AddWithValue("@estado_sii", 1);
