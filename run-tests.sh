@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Instala lo que falte, arranca Xvfb y el stand-in de SQL Server (14334), compila y corre las pruebas.
+set -e
+cd "$(dirname "$0")"
+command -v mono >/dev/null && command -v Xvfb >/dev/null ||
+    { apt-get update && apt-get install -y mono-complete xvfb; }
+dotnet build ElraRa.slnx
+datos=$(mktemp -d)
+pids=()
+trap 'kill "${pids[@]}" 2>/dev/null; rm -rf "$datos"' EXIT
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14334 "$datos" \
+    facturas=001_ElraRa/sql/facturas.sql maestra=001_ElraRa/sql/maestra.sql & pids+=($!)
+Xvfb :43 -screen 0 1280x800x24 & pids+=($!)
+export DISPLAY=:43
+sleep 3
+dotnet test tests/ElraRa.Tests --no-build
