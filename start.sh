@@ -8,6 +8,7 @@ command -v mono >/dev/null && command -v Xvfb >/dev/null && command -v trayer >/
 dotnet build ElraRa.slnx
 cp stubs/ElraRa.local.config 001_ElraRa/bin/Debug/net48/
 mkdir -p run
+bash stubs/rutas-windows.sh run
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null' EXIT
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14333 run/sql \
