@@ -22,6 +22,7 @@ namespace ElraRa
         public void Actualizar()
         {
             txtReporte.Text = _funcion();
+            txtReporte.Select(0, 0);
         }
 
         /// <summary>

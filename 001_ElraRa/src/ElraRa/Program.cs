@@ -10,7 +10,9 @@ namespace ElraRa
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new FrmMenuPrincipal());
+            // Sin barra de tareas desde antes de crear la ventana: así, bajo Mono, ocultar el menú en
+            // Load no recrea la ventana ni vuelve a lanzar Load mientras arrancan los envíos.
+            Application.Run(new FrmMenuPrincipal { ShowInTaskbar = false });
         }
     }
 }
