@@ -22,7 +22,6 @@ namespace ElraRa
         public void Actualizar()
         {
             txtReporte.Text = _funcion();
-            txtReporte.Select(0, 0);
         }
 
         /// <summary>
