@@ -8,9 +8,11 @@ dotnet build ElraRa.slnx
 datos=$(mktemp -d)
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null; rm -rf "$datos"' EXIT
-dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14334 "$datos" \
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14334 "$datos/sql" \
     facturas=001_ElraRa/sql/facturas.sql maestra=001_ElraRa/sql/maestra.sql & pids+=($!)
 Xvfb :43 -screen 0 1280x800x24 & pids+=($!)
 export DISPLAY=:43
 sleep 3
-dotnet test tests/ElraRa.Tests --no-build
+# Desde la carpeta temporal, para que lo que el menú registre al terminar no caiga en el repositorio.
+raiz=$(pwd)
+cd "$datos" && dotnet test "$raiz/tests/ElraRa.Tests/bin/Debug/net48/ElraRa.Tests.dll"

@@ -196,7 +196,7 @@ class Sesion
             return;
         }
 
-        _db = new SqliteConnection("Data Source=" + archivo);
+        _db = new SqliteConnection("Data Source=" + archivo + ";Pooling=False");
         _db.Open();
         foreach (string otro in archivos.Where(a => a != archivo))
         {
