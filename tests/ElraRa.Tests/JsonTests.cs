@@ -125,7 +125,7 @@ namespace ElraRa.Tests
         [Fact]
         public void CargarItemsApartaLosInvalidosYOrdenaPorRuta()
         {
-            Entorno.Ruta(".");
+            string apartadosHoy = Hoy(Entorno.Ruta(@"C:\PeldarexDTE\Offline\8_JsonCajasAlmacenErrores"));
             string pendientes = Carpeta("7_Cajas");
             File.WriteAllText(Path.Combine(pendientes, "desconocido.json"), "{\"endpointKey\":\"cajas.otra\",\"correlativo\":1}");
             File.WriteAllText(Path.Combine(pendientes, "sin_corr.json"), "{\"endpointKey\":\"cajas.apertura\",\"correlativo\":0}");
@@ -137,7 +137,7 @@ namespace ElraRa.Tests
 
             Assert.Equal(new long[] { 8 }, grupos.Keys.ToArray());
             Assert.Equal(new[] { "apertura.json", "redondeo.json", "cierre.json" }, grupos[8].Select(i => i.NombreArchivo).ToArray());
-            string[] apartados = Directory.GetFiles(Hoy(Entorno.Ruta(@"C:\PeldarexDTE\Offline\8_JsonCajasAlmacenErrores"))).Select(Path.GetFileName).ToArray();
+            string[] apartados = Directory.GetFiles(apartadosHoy).Select(Path.GetFileName).ToArray();
             Assert.Contains(apartados, n => n.StartsWith("ERR_ROUTING_") && n.EndsWith("_desconocido.json"));
             Assert.Contains(apartados, n => n.StartsWith("ERR_CORRELATIVO_") && n.EndsWith("_sin_corr.json"));
         }
