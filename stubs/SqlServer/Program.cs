@@ -223,7 +223,7 @@ class Sesion
     {
         int inicio = BitConverter.ToInt32(datos, 0);
         string texto = Encoding.Unicode.GetString(datos, inicio, datos.Length - inicio);
-        Ejecutar(texto, new List<SqliteParameter>(), w, 0xFD);
+        Ejecutar(texto, new (string, object)[0], w, 0xFD);
     }
 
     void Rpc(byte[] datos, BinaryWriter w)
@@ -247,8 +247,7 @@ class Sesion
         }
 
         // sp_executesql: the statement, the declarations, then the values.
-        var parametros = valores.Skip(2).Select(v => new SqliteParameter(v.nombre, v.valor ?? DBNull.Value)).ToList();
-        if (Ejecutar((string)valores[0].valor, parametros, w, 0xFF))
+        if (Ejecutar((string)valores[0].valor, valores.Skip(2).ToList(), w, 0xFF))
         {
             w.Write((byte)0x79);
             w.Write(0);
@@ -320,7 +319,7 @@ class Sesion
     /// Runs each statement of the batch and writes its results; true when all ran. The last DONE
     /// of a batch goes out without the "more" bit.
     /// </summary>
-    bool Ejecutar(string texto, List<SqliteParameter> parametros, BinaryWriter w, byte tokenDone)
+    bool Ejecutar(string texto, IList<(string nombre, object valor)> parametros, BinaryWriter w, byte tokenDone)
     {
         long ultimoDone = -1;
         try
@@ -329,8 +328,8 @@ class Sesion
             {
                 using var comando = _db.CreateCommand();
                 comando.CommandText = sentencia;
-                foreach (SqliteParameter p in parametros)
-                    comando.Parameters.Add(new SqliteParameter(p.ParameterName, p.Value));
+                foreach (var (nombre, valor) in parametros)
+                    comando.Parameters.AddWithValue(nombre, valor ?? DBNull.Value);
 
                 using var lector = comando.ExecuteReader();
                 if (lector.FieldCount > 0)

@@ -49,12 +49,14 @@ namespace ElraRa
             return Descifrar(Path.Combine(carpeta ?? OfflineDteConstantes.PathLog, _archivoToken), clave);
         }
 
+        private static byte[] Llave(string clave) => new SHA256Managed().ComputeHash(Encoding.UTF8.GetBytes(clave));
+
         /// <summary>
         /// AES con la clave derivada de clave; el archivo guarda IV, texto cifrado y su HMAC en Base64.
         /// </summary>
         private static string Cifrar(string texto, string clave)
         {
-            byte[] llave = new SHA256Managed().ComputeHash(Encoding.UTF8.GetBytes(clave));
+            byte[] llave = Llave(clave);
             using (var aes = Aes.Create())
             using (var cifrador = aes.CreateEncryptor(llave, aes.IV))
             {
@@ -74,7 +76,7 @@ namespace ElraRa
                 if (!File.Exists(ruta))
                     return null;
 
-                byte[] llave = new SHA256Managed().ComputeHash(Encoding.UTF8.GetBytes(clave));
+                byte[] llave = Llave(clave);
                 byte[] todo = Convert.FromBase64String(File.ReadAllText(ruta));
                 byte[] ivYCifrado = todo.Take(todo.Length - 32).ToArray();
                 if (!new HMACSHA256(llave).ComputeHash(ivYCifrado).SequenceEqual(todo.Skip(todo.Length - 32)))
