@@ -92,13 +92,14 @@ namespace ElraRa.Tests
         {
             string pendientes = Carpeta("7_Cajas"), ok = Carpeta("9_Ok"), errores = Carpeta("8_Errores");
             File.WriteAllText(Path.Combine(pendientes, "apertura.json"), "{\"endpointKey\":\"cajas.apertura\",\"correlativo\":5}");
+            File.WriteAllText(Path.Combine(pendientes, "mov.json"), "{\"endpointKey\":\"cajas.movimiento.insert\",\"correlativo\":5}");
             File.WriteAllText(Path.Combine(pendientes, "cierre.json"), "{\"endpointKey\":\"cajas.cierre\",\"correlativocierre\":5}");
 
             FuncGlobales.MonitorAndProcessJsonCajasOrdenado(pendientes, ok, errores, _base + "peldarex/autoservicio", Token, 1, 1);
 
-            Entorno.Esperar(() => Directory.Exists(Hoy(ok)) && Directory.GetFiles(Hoy(ok)).Length == 2, "enviar apertura y cierre");
+            Entorno.Esperar(() => Directory.Exists(Hoy(ok)) && Directory.GetFiles(Hoy(ok)).Length == 3, "enviar apertura, movimiento y cierre");
             lock (_recibidos)
-                Assert.Equal(new[] { "/peldarex/autoservicio/cajas/apertura", "/peldarex/autoservicio/cajas/cierre/v2" }, _recibidos.Select(r => r.Split(' ')[0]).ToArray());
+                Assert.Equal(new[] { "/peldarex/autoservicio/cajas/apertura", "/peldarex/autoservicio/cajas/movimiento/create", "/peldarex/autoservicio/cajas/cierre/v2" }, _recibidos.Select(r => r.Split(' ')[0]).ToArray());
 
             FuncGlobales.DetenerMonitores();
             Thread.Sleep(500);

@@ -178,14 +178,15 @@ namespace ElraRa
         }
 
         /// <summary>
-        /// Cada intervaloSegundos corre un tick de apertura y luego uno de cierre de CajasJsonWorker.
+        /// Cada intervaloSegundos corre un tick de apertura de CajasJsonWorker; el de cierre solo corre
+        /// en un tick en que el de apertura no envió nada, para que el cierre espere a los movimientos.
         /// </summary>
         public static void MonitorAndProcessJsonCajasOrdenado(string carpetaPendientes, string carpetaOk, string carpetaErrores, string apiBaseCajas, string token, int intervaloSegundos, int maxPorVuelta)
         {
             IniciarMonitor(ref _monitorCajas, intervaloSegundos, () =>
             {
-                CajasJsonWorker.ProcesarTickApertura(carpetaPendientes, carpetaOk, carpetaErrores, apiBaseCajas, token, maxPorVuelta);
-                CajasJsonWorker.ProcesarTickCierre(carpetaPendientes, carpetaOk, carpetaErrores, apiBaseCajas, token, maxPorVuelta);
+                if (CajasJsonWorker.ProcesarTickApertura(carpetaPendientes, carpetaOk, carpetaErrores, apiBaseCajas, token, maxPorVuelta) == 0)
+                    CajasJsonWorker.ProcesarTickCierre(carpetaPendientes, carpetaOk, carpetaErrores, apiBaseCajas, token, maxPorVuelta);
             });
         }
 
