@@ -8,7 +8,7 @@ public class StringConnectionGenerator
 
         // Values are joined as they are given, so a ';' inside any of them adds or changes
         // keywords.
-        return "Server=" + server + ";Database=" + database + ";user=" + user + ";password=" + password + ";Trusted_Connection=False;TrustServerCertificate=True";
+        return "Server=" + server + ";Database=" + database + ";user=" + user + ";password=" + password + ";Trusted_Connection=False;TrustServerCertificate=False";
 
     }
 

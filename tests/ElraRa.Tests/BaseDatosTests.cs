@@ -77,6 +77,7 @@ namespace ElraRa.Tests
         public void ValidarConexionYModoDeEnvio()
         {
             Assert.True(FuncGlobales.ValidarConexion(Entorno.Facturas));
+            Assert.False(new SqlConnectionStringBuilder(Entorno.Facturas).TrustServerCertificate);
             Assert.False(FuncGlobales.ValidarConexion(Entorno.Cadena("factura")));
 
             Assert.False(FuncGlobales.ObtenerEnvioJson(Entorno.Facturas));

@@ -121,6 +121,12 @@ namespace ElraRa.Tests
             Assert.Equal(1, CajasJsonWorker.ProcesarTickApertura(pendientes, ok, errores, _base, Token));
             lock (_recibidos)
                 Assert.Equal(new[] { "/cajas/apertura", "/cajas/movimiento/create" }, _recibidos.Select(r => r.Split(' ')[0]).ToArray());
+
+            // Un nombre ya enviado hoy no deja el archivo pendiente para un segundo envío.
+            File.WriteAllText(Path.Combine(pendientes, "apertura.json"), "{\"endpointKey\":\"cajas.apertura\",\"correlativo\":6}");
+            Assert.Equal(1, CajasJsonWorker.ProcesarTickApertura(pendientes, ok, errores, _base, Token));
+            Assert.False(File.Exists(Path.Combine(pendientes, "apertura.json")));
+            Assert.Equal(3, Directory.GetFiles(Hoy(ok)).Length);
         }
 
         [Fact]

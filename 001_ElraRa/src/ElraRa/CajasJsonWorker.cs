@@ -409,8 +409,9 @@ namespace ElraRa
                     carpetaDestino,
                     Path.GetFileNameWithoutExtension(fi.Name) + "_" + sufijo + ".json");
 
-                // This is File.Move with no overwrite, so an existing destination with the same
-                // name throws and is logged, and the file stays pending.
+                // File.Move does not overwrite, so a name already used today gets the time added;
+                // otherwise the move would fail and the sent file would be posted again next tick.
+                if (File.Exists(destino)) destino = Path.Combine(carpetaDestino, Path.GetFileNameWithoutExtension(destino) + "_" + DateTime.Now.ToString("HHmmssfff") + ".json");
                 File.Move(fi.FullName, destino);
 
                 Helper.Elog("OK → " + destino, false);
@@ -441,6 +442,7 @@ namespace ElraRa
                     carpetaDestino,
                     Path.GetFileNameWithoutExtension(fi.Name) + "_" + sufijo + ".json");
 
+                if (File.Exists(destino)) destino = Path.Combine(carpetaDestino, Path.GetFileNameWithoutExtension(destino) + "_" + DateTime.Now.ToString("HHmmssfff") + ".json");
                 File.Move(fi.FullName, destino);
 
                 Helper.Elog("FAILED → " + destino, false);

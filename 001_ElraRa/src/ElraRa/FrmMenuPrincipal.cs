@@ -871,7 +871,7 @@ namespace ElraRa
                         StreamReader sr = new StreamReader(server);
                         StreamWriter sw = new StreamWriter(server);
                         sw.AutoFlush = true;
-                        string request = sr.ReadLine();
+                        string request = sr.ReadLine() ?? "";
                         bool flag = false;
 
                         if (request != null && request.Length > 0)
@@ -977,8 +977,8 @@ namespace ElraRa
                     rtfContent.Append(@"\trowd");
                     rtfContent.Append(@"\cell " + fecha);
                     rtfContent.Append(@"\cell " + estado);
-                    rtfContent.Append(@"\cell " + folio);
-                    rtfContent.Append(@"\cell " + tipoDecimal + @"\row");
+                    rtfContent.Append(@"\cell " + tipoDecimal);
+                    rtfContent.Append(@"\cell " + folio + @"\row");
                 }
                 catch
                 {
@@ -1072,10 +1072,10 @@ namespace ElraRa
                         if (tipoActual.Equals(tipoAnterior) && folioActual.Equals(folioAnterior))
                         {
                             // documentInProccess starts as today's day of the month once the same
-                            // document has been stuck for more than a day. Because it is then
-                            // raised by one after each notice, the notice repeats about once a
+                            // document has been stuck for more than a day. Because it is then set
+                            // to tomorrow's day after each notice, the notice repeats about once a
                             // day. For example, a value set on day 5 becomes 6 and matches again
-                            // on day 6.
+                            // on day 6, and one set on the 31st becomes 1.
                             if (fechaAnterior.AddDays(1) < DateTime.Now && this.documentInProccess == 0)
                             {
                                 this.documentInProccess = DateTime.Now.Day;
@@ -1083,7 +1083,7 @@ namespace ElraRa
 
                             if (this.documentInProccess == DateTime.Now.Day)
                             {
-                                this.documentInProccess += 1;
+                                this.documentInProccess = DateTime.Now.AddDays(1).Day;
                                 NotifyByPushMessage("Han pasado 24 horas sin poder realizar envio(s) de DTE al SII.");
                             }
                         }
@@ -1176,7 +1176,9 @@ namespace ElraRa
                 {
                     try
                     {
-                        var element = _dictMastersConnections.ElementAt(i);
+                        // UpdateDteGlobal agrega claves desde otro hilo; se lee bajo el mismo bloqueo.
+                        KeyValuePair<string, string> element;
+                        lock (_dictMastersConnections) element = _dictMastersConnections.ElementAt(i);
 
                         // Saltar este cliente si fue actualizado hace menos de 10 minutos
                         if (_dictLastUpdateVenDte.ContainsKey(element.Key) && _dictLastUpdateVenDte[element.Key].AddMinutes(10) >= DateTime.Now)
@@ -1613,6 +1615,7 @@ namespace ElraRa
         /// </summary>
         private void UpdateDictionaryConnectionsMasterDb(ref Dictionary<string, string> _dictMastersConnections, string cypherRut, string cypherConnection)
         {
+            lock (_dictMastersConnections)
             if (!_dictMastersConnections.ContainsKey(cypherRut))
             {
                 _dictMastersConnections.Add(cypherRut, cypherConnection);
@@ -1645,7 +1648,7 @@ namespace ElraRa
 
         public void OcultarMenu()
         {
-            FrmMenuPrincipal frmMenuPrincipal = new FrmMenuPrincipal();
+            FrmMenuPrincipal frmMenuPrincipal = this;
             frmMenuPrincipal.Hide();
             frmMenuPrincipal.notifyIcon1.Visible = true;
         }

@@ -43,7 +43,7 @@ namespace ElraRa
                     string json = TryReadJsonOrQuarantine(ruta, maxReintentosLectura);
                     // A null result means TryReadJsonOrQuarantine has already moved the file to
                     // errors, so it is skipped here without a second move.
-                    if (string.IsNullOrWhiteSpace(json)) continue;
+                    if (json == null) continue;
                     JObject jobj;
                     try
                     {

@@ -20,8 +20,8 @@ namespace ElraRa.ObusToken
                     ObusTokenV2UserData user = ObusTokenV2UserDataProvider.Get(t1);
                     resultado = user;
                 }
-            }catch{
-                
+            }catch(System.Exception ex){
+                Helper.Elog("Error al leer el token: " + ex.Message, false);
             }
             return resultado;
         }

@@ -17,6 +17,8 @@ namespace ElraRa.ObusToken
         public ObusTokenV2Data(ObusTokenV2ClientData client, ObusTokenV2UserData user) {
             this.client = client;
             this.user = user;
+            Cliente = client;
+            Usuario = user?.Usuario;
         }
 
     }
