@@ -9,7 +9,7 @@ datos=$(mktemp -d)
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null; rm -rf "$datos"' EXIT
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14334 "$datos/sql" \
-    facturas=001_ElraRa/sql/facturas.sql maestra=001_ElraRa/sql/maestra.sql & pids+=($!)
+    facturas=ElraRa/sql/facturas.sql maestra=ElraRa/sql/maestra.sql & pids+=($!)
 Xvfb :43 -screen 0 1280x800x24 & pids+=($!)
 export DISPLAY=:43
 sleep 3

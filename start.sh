@@ -6,13 +6,13 @@ cd "$(dirname "$0")"
 command -v mono >/dev/null && command -v Xvfb >/dev/null && command -v trayer >/dev/null ||
     { apt-get update && apt-get install -y mono-complete xvfb trayer; }
 dotnet build ElraRa.slnx
-cp stubs/ElraRa.local.config 001_ElraRa/bin/Debug/net48/
+cp stubs/ElraRa.local.config ElraRa/bin/Debug/net48/
 mkdir -p run
 bash stubs/rutas-windows.sh run
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null' EXIT
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14333 run/sql \
-    facturas=001_ElraRa/sql/facturas.sql maestra=001_ElraRa/sql/maestra.sql & pids+=($!)
+    facturas=ElraRa/sql/facturas.sql maestra=ElraRa/sql/maestra.sql & pids+=($!)
 dotnet stubs/Api/bin/Debug/net10.0/Api.dll 18080 run/api & pids+=($!)
 if [ -z "$DISPLAY" ]; then
     Xvfb :42 -screen 0 1280x800x24 & pids+=($!)
@@ -21,4 +21,4 @@ if [ -z "$DISPLAY" ]; then
     trayer --edge top --align right --widthtype pixel --width 48 & pids+=($!)
 fi
 sleep 2
-cd run && mono ../001_ElraRa/bin/Debug/net48/ElraRa.exe
+cd run && mono ../ElraRa/bin/Debug/net48/ElraRa.exe
