@@ -71,7 +71,6 @@ namespace MiviLor
         /// <returns>True si la operacion se realizo normalmente</returns>
         public static bool WriteClassLikeJsonToDisc(Uri targetPath, object objeto)
         {
-            bool resultado = false;
             // A null object serializes to the text null, so the result check below still passes
             // for it.
             string json = JsonConvert.SerializeObject(objeto, Formatting.Indented);
@@ -80,8 +79,7 @@ namespace MiviLor
             File.WriteAllText(targetPath.LocalPath, json);
             // True for any serialized text longer than one character, for example 2 for an empty
             // object "{}".
-            resultado = json.Length > 1;
-            return resultado;
+            return json.Length > 1;
         }
     }
 }

@@ -61,7 +61,7 @@ namespace ElraRa
         FuncGlobales funcGlobales = new FuncGlobales();
         VariablesGlobales variablesGlobales = new VariablesGlobales();
 
-        bool _flag1 = false;
+        bool _procesandoDteGlobal = false;
 
         /// <summary>
         /// Both decryption calls must use this same key, or the stored token and connection string
@@ -169,7 +169,7 @@ namespace ElraRa
             {
                 InicializarDirectorios();
 
-                Status = ElraRa.FrmMenuPrincipal.enumStatus.IN_EXECUTION;
+                Status = enumStatus.IN_EXECUTION;
 
                 FuncGetReport = () =>
                 {
@@ -191,7 +191,7 @@ namespace ElraRa
                     ObtenerCantDtePorEnviar(),
                     ObtenerDteEnProceso(),
                     this._dictLastUpdateVenDte?.FirstOrDefault().Value.ToString("dd-MM-yy hh:mm tt"),
-                    ObtenerUlimosEnvios()};
+                    ObtenerUltimosEnvios()};
 
                     string reporte = string.Format(sReport, args);
                     return reporte;
@@ -206,19 +206,14 @@ namespace ElraRa
 
                         var ultimosEnviosReporte = ventana.ObtenerUltimosEnviosJson(_pathJsonAlmacen);
 
-                        string _pathJsonAlmacenErroresHoy = Path.Combine(_pathJsonAlmacenErrores, DateTime.Now.ToString("yyyy-MM-dd"));
-                        if (!Directory.Exists(_pathJsonAlmacenErroresHoy)) Directory.CreateDirectory(_pathJsonAlmacenErroresHoy);
+                        string pathJsonAlmacenErroresHoy = Path.Combine(_pathJsonAlmacenErrores, DateTime.Now.ToString("yyyy-MM-dd"));
+                        if (!Directory.Exists(pathJsonAlmacenErroresHoy)) Directory.CreateDirectory(pathJsonAlmacenErroresHoy);
 
-                        string _pathCajasPendientes = @"C:\PeldarexDTE\Offline\7_Cajas";
-                        string _pathCajasErrores = @"C:\PeldarexDTE\Offline\8_JsonCajasAlmacenErrores";
-                        string _pathCajasOk = @"C:\PeldarexDTE\Offline\9_JsonCajasAlmacenOk";
-                        string _pathCajasErroresHoy = Path.Combine(_pathCajasErrores, DateTime.Now.ToString("yyyy-MM-dd"));
-                        if (!Directory.Exists(_pathCajasErroresHoy)) Directory.CreateDirectory(_pathCajasErroresHoy);
-                        if (!Directory.Exists(_pathCajasOk)) Directory.CreateDirectory(_pathCajasOk);
+                        string pathCajasErroresHoy = Path.Combine(_pathJsonCajasAlmacenErrores, DateTime.Now.ToString("yyyy-MM-dd"));
+                        if (!Directory.Exists(pathCajasErroresHoy)) Directory.CreateDirectory(pathCajasErroresHoy);
+                        if (!Directory.Exists(_pathJsonCajasOk)) Directory.CreateDirectory(_pathJsonCajasOk);
 
-                        // The cash-register folder paths here repeat the values of the matching
-                        // fields.
-                        var ultimosCajas = ObtenerUltimosEnviosCajas(_pathCajasOk);
+                        var ultimosCajas = ObtenerUltimosEnviosCajas(_pathJsonCajasOk);
 
                         string reporte = $@"
                     1. ESTADO ACTUAL: {ObtenerEstado()} 
@@ -226,13 +221,13 @@ namespace ElraRa
                     === DTE ===
                     2. DTE por enviar:                {ObtenerCantDtePorEnviarv2()}
                     3. DTE en proceso de envío:       {ContarPendientesPorEnviarJson(_pathJson)}
-                    4. DTE con problemas de envío:    {ObtenerCantDteError(_pathJsonAlmacenErroresHoy)}
+                    4. DTE con problemas de envío:    {ObtenerCantDteError(pathJsonAlmacenErroresHoy)}
                     5. Últimos DTE enviados:
                     {ultimosEnviosReporte}
 
                     === CAJAS ===
-                    6. CAJAS por enviar:              {ObtenerCantCajasPorEnviar(_pathCajasPendientes)}
-                    7. CAJAS con problemas de envío:  {ObtenerCantCajasError(_pathCajasErroresHoy)}
+                    6. CAJAS por enviar:              {ObtenerCantCajasPorEnviar(_pathJsonCajasPendientes)}
+                    7. CAJAS con problemas de envío:  {ObtenerCantCajasError(pathCajasErroresHoy)}
                     8. Últimas CAJAS enviadas:             
                     {ultimosCajas}
                     ";
@@ -495,7 +490,7 @@ namespace ElraRa
                     Helper.Elog("envioJson habilitado. Iniciando lógica de envío JSON/API.", false);
 
                     FuncGlobales.MonitorAndProcessJsonFiles(_pathJson, _pathAlmacen, _pathJsonAlmacenErrores, apiUrl, token, intervalInSeconds);
-                    FuncGlobales.MonitorAndProcessJsonCajasOrdenado(@"C:\PeldarexDTE\Offline\7_Cajas", _pathJsonCajasOk, _pathJsonCajasAlmacenErrores, apiBaseCajas, token, 10, 1);
+                    FuncGlobales.MonitorAndProcessJsonCajasOrdenado(_pathJsonCajasPendientes, _pathJsonCajasOk, _pathJsonCajasAlmacenErrores, apiBaseCajas, token, 10, 1);
                 }
                 else
                 {
@@ -690,23 +685,23 @@ namespace ElraRa
                 this.Invoke(_actionHideForm); // Cerrar el formulario menu principal
 
                 // Returning here ends this task outright rather than skipping one pass.
-                if (_flag1 || Status == enumStatus.STOPPED)
+                if (_procesandoDteGlobal || Status == enumStatus.STOPPED)
                     return;
 
-                _flag1 = true;
+                _procesandoDteGlobal = true;
 
                 try
                 {
                     OfflineDataDto offlineDataDto = null;
 
-                    DirectoryInfo d0 = new DirectoryInfo(_pathEnProcesoEnvio);
-                    DirectoryInfo d1 = new DirectoryInfo(_pathPendiente);
+                    DirectoryInfo dirEnProceso = new DirectoryInfo(_pathEnProcesoEnvio);
+                    DirectoryInfo dirPendiente = new DirectoryInfo(_pathPendiente);
 
-                    if (d0.GetFiles().Length != 0)
+                    if (dirEnProceso.GetFiles().Length != 0)
                     {
                         Helper.Elog("En ejecución.", false);
 
-                        Uri _uri = new Uri(d0.GetFiles()[0].FullName);
+                        Uri uri = new Uri(dirEnProceso.GetFiles()[0].FullName);
 
                         int iTipoDte;
                         long iFolio;
@@ -715,28 +710,28 @@ namespace ElraRa
                         // at index 2 and the folio at index 3. Any other name is moved to the
                         // archive with an Error1 or Error2 prefix so it cannot block the folder
                         // again.
-                        if (d0.GetFiles()[0].Name.Split(';').Length < 4)
+                        if (dirEnProceso.GetFiles()[0].Name.Split(';').Length < 4)
                         {
                             // Archive names are the prefix, then day, month, two-digit year, hour
                             // and minute, then the original name, all ';'-separated. The
                             // recent-sends report relies on this layout.
-                            string pathAlmacen_1 = Path.Combine(_pathAlmacen, "Error1;" + DateTime.Now.ToString("dd") + ";" + DateTime.Now.ToString("MM") + ";"
-                                    + DateTime.Now.ToString("yy") + ";" + DateTime.Now.ToString("HH") + ";" + DateTime.Now.ToString("mm") + ";" + Path.GetFileName(_uri.LocalPath));
+                            string pathDestino = Path.Combine(_pathAlmacen, "Error1;" + DateTime.Now.ToString("dd") + ";" + DateTime.Now.ToString("MM") + ";"
+                                    + DateTime.Now.ToString("yy") + ";" + DateTime.Now.ToString("HH") + ";" + DateTime.Now.ToString("mm") + ";" + Path.GetFileName(uri.LocalPath));
 
-                            File.Move(_uri.LocalPath, pathAlmacen_1);
+                            File.Move(uri.LocalPath, pathDestino);
 
-                            throw new Exception("El archivo " + Path.GetFileName(_uri.LocalPath) + " no pudo ser leido. Se ha movido al almacen.");
+                            throw new Exception("El archivo " + Path.GetFileName(uri.LocalPath) + " no pudo ser leido. Se ha movido al almacen.");
                         }
                         else if (Status == enumStatus.STOPPED)
                             throw new Exception("Detenido por el usuario.");
-                        else if (!int.TryParse(d0.GetFiles()[0].Name.Split(';')[2], out iTipoDte) || !long.TryParse(d0.GetFiles()[0].Name.Split(';')[3], out iFolio))
+                        else if (!int.TryParse(dirEnProceso.GetFiles()[0].Name.Split(';')[2], out iTipoDte) || !long.TryParse(dirEnProceso.GetFiles()[0].Name.Split(';')[3], out iFolio))
                         {
-                            string pathAlmacen_1 = Path.Combine(_pathAlmacen, "Error2;" + DateTime.Now.ToString("dd") + ";" + DateTime.Now.ToString("MM") + ";"
-                                + DateTime.Now.ToString("yy") + ";" + DateTime.Now.ToString("HH") + ";" + DateTime.Now.ToString("mm") + ";" + Path.GetFileName(_uri.LocalPath));
+                            string pathDestino = Path.Combine(_pathAlmacen, "Error2;" + DateTime.Now.ToString("dd") + ";" + DateTime.Now.ToString("MM") + ";"
+                                + DateTime.Now.ToString("yy") + ";" + DateTime.Now.ToString("HH") + ";" + DateTime.Now.ToString("mm") + ";" + Path.GetFileName(uri.LocalPath));
 
-                            File.Move(_uri.LocalPath, pathAlmacen_1);
+                            File.Move(uri.LocalPath, pathDestino);
 
-                            throw new Exception("El archivo " + Path.GetFileName(_uri.LocalPath) + " no pudo ser leido. Se ha movido al almacen.");
+                            throw new Exception("El archivo " + Path.GetFileName(uri.LocalPath) + " no pudo ser leido. Se ha movido al almacen.");
                         }
                         else if (Status == enumStatus.STOPPED)
                             throw new Exception("Detenido por el usuario.");
@@ -744,7 +739,7 @@ namespace ElraRa
                         {
                             // Util si no se ha tenido acceso a la MasterDB
                             string errorMessage = "";
-                            if (CargarDto(_uri, out offlineDataDto, out errorMessage))
+                            if (CargarDto(uri, out offlineDataDto, out errorMessage))
                             {
                                 // The connection is recorded only the first time its key is seen,
                                 // so the client can still be refreshed later even if its entry was
@@ -753,12 +748,12 @@ namespace ElraRa
                             }
                             else
                             {
-                                string pathAlmacen_2 = Path.Combine(_pathAlmacen, "Error3;" + DateTime.Now.ToString("dd") + ";" + DateTime.Now.ToString("MM") + ";"
-                                + DateTime.Now.ToString("yy") + ";" + DateTime.Now.ToString("HH") + ";" + DateTime.Now.ToString("mm") + ";" + Path.GetFileName(_uri.LocalPath));
+                                string pathDestino = Path.Combine(_pathAlmacen, "Error3;" + DateTime.Now.ToString("dd") + ";" + DateTime.Now.ToString("MM") + ";"
+                                + DateTime.Now.ToString("yy") + ";" + DateTime.Now.ToString("HH") + ";" + DateTime.Now.ToString("mm") + ";" + Path.GetFileName(uri.LocalPath));
 
-                                File.Move(_uri.LocalPath, pathAlmacen_2);
+                                File.Move(uri.LocalPath, pathDestino);
 
-                                throw new Exception("El archivo " + Path.GetFileName(_uri.LocalPath) + " no pudo ser leido. Se ha movido al almacen. Error:" + errorMessage);
+                                throw new Exception("El archivo " + Path.GetFileName(uri.LocalPath) + " no pudo ser leido. Se ha movido al almacen. Error:" + errorMessage);
                             }
                         }
 
@@ -769,14 +764,14 @@ namespace ElraRa
                         // Error4 and a rejection is written back before the pass is aborted.
                         if (!File.Exists(offlineDataDto.PathDte))
                         {
-                            string pathAlmacen_1 = Path.Combine(_pathAlmacen, "Error4;" + DateTime.Now.ToString("dd") + ";" + DateTime.Now.ToString("MM") + ";"
-                                + DateTime.Now.ToString("yy") + ";" + DateTime.Now.ToString("HH") + ";" + DateTime.Now.ToString("mm") + ";" + Path.GetFileName(_uri.LocalPath));
+                            string pathDestino = Path.Combine(_pathAlmacen, "Error4;" + DateTime.Now.ToString("dd") + ";" + DateTime.Now.ToString("MM") + ";"
+                                + DateTime.Now.ToString("yy") + ";" + DateTime.Now.ToString("HH") + ";" + DateTime.Now.ToString("mm") + ";" + Path.GetFileName(uri.LocalPath));
 
-                            File.Move(_uri.LocalPath, pathAlmacen_1);
+                            File.Move(uri.LocalPath, pathDestino);
 
                             NotificarRechazoVenDte(offlineDataDto);
 
-                            throw new Exception("El xml dte no pudo ser encontrado. El archivo " + (_uri.LocalPath) + " se ha móvido al almacen.");
+                            throw new Exception("El xml dte no pudo ser encontrado. El archivo " + (uri.LocalPath) + " se ha móvido al almacen.");
                         }
 
                         if (Status == enumStatus.STOPPED)
@@ -791,30 +786,30 @@ namespace ElraRa
 
                         // Success and failure archive names share the "dd;MM;yy;HH;mm;" timestamp
                         // layout. The Ok or Error5 label is placed in front of it.
-                        var fileName = DateTime.Now.ToString("dd;MM;yy;HH;mm") + ";" + Path.GetFileName(_uri.LocalPath);
+                        var fileName = DateTime.Now.ToString("dd;MM;yy;HH;mm") + ";" + Path.GetFileName(uri.LocalPath);
 
                         if (dteGuardado)
                         {
-                            string pathAlmacen_2 = Path.Combine(_pathAlmacen, "Ok;" + fileName);
+                            string pathDestino = Path.Combine(_pathAlmacen, "Ok;" + fileName);
 
-                            File.Move(_uri.LocalPath, pathAlmacen_2);
+                            File.Move(uri.LocalPath, pathDestino);
 
                             Helper.Elog($"OK ({codigo}). DTE {offlineDataDto.TipoDte}-{offlineDataDto.Folio} " +
-                                    $"movido a {pathAlmacen_2}.", false);
+                                    $"movido a {pathDestino}.", false);
                         }
                         else
                         {
                             // Code 0 from the global insert is labelled YA_EXISTE, and every other
                             // failure code, including -1 from the retry logic, is labelled SQL.
                             var etiqueta = (codigo == 0) ? "YA_EXISTE" : "SQL";
-                            string pathAlmacen_2 = Path.Combine(_pathAlmacen, "Error5_" + etiqueta + ";" + fileName);
+                            string pathDestino = Path.Combine(_pathAlmacen, "Error5_" + etiqueta + ";" + fileName);
 
-                            File.Move(_uri.LocalPath, pathAlmacen_2);
+                            File.Move(uri.LocalPath, pathDestino);
 
                             var razon = (codigo == 0) ? "Fallo (0). El DTE ya existía con un estado distinto de 5." : $"Fallo (-1). Error SQL: {mensaje}";
 
                             Helper.Elog($"{razon} DTE {offlineDataDto.TipoDte}-{offlineDataDto.Folio} " +
-                                        $"movido a {pathAlmacen_2}.", false);
+                                        $"movido a {pathDestino}.", false);
 
                             // The file is already archived at this point, so throwing only logs
                             // the reason and does not retry the document.
@@ -824,7 +819,7 @@ namespace ElraRa
                         if (Status == enumStatus.STOPPED)
                             throw new Exception("Detenido por el usuario.");
                     }
-                    else if (d1.GetFiles().Length != 0)
+                    else if (dirPendiente.GetFiles().Length != 0)
                     {
 
                         if (Status == enumStatus.STOPPED)
@@ -832,7 +827,7 @@ namespace ElraRa
 
                         // Moving the pending file is the only step of this branch; sending it
                         // waits for the next pass.
-                        Uri uri = new Uri(d1.GetFiles()[0].FullName);
+                        Uri uri = new Uri(dirPendiente.GetFiles()[0].FullName);
 
 
                         string pathInProcess = Path.Combine(_pathEnProcesoEnvio, Path.GetFileName(uri.LocalPath));
@@ -849,7 +844,7 @@ namespace ElraRa
                 }
                 finally
                 {
-                    _flag1 = false;
+                    _procesandoDteGlobal = false;
                     Thread.Sleep(500);
                 }
             }
@@ -872,10 +867,10 @@ namespace ElraRa
                         StreamWriter sw = new StreamWriter(server);
                         sw.AutoFlush = true;
                         string request = sr.ReadLine() ?? "";
-                        bool flag = false;
+                        bool hayPeticion = false;
 
                         if (request != null && request.Length > 0)
-                            flag = true;
+                            hayPeticion = true;
 
                         if (request.Equals("ESTADO"))
                         {
@@ -918,7 +913,7 @@ namespace ElraRa
                             sw.WriteLine(HayDteEncoladoMasDe48h() ? "true" : "false");
                         }
 
-                        if (flag == false)
+                        if (hayPeticion == false)
                             sw.WriteLine("Error tiempo de espera superado.");
 
                         server.Disconnect();
@@ -971,13 +966,13 @@ namespace ElraRa
                     var fecha = file.LastWriteTime.ToString("dd-MM-yy HH:mm");
                     var estado = "Procesado";
                     var folio = parts[2];
-                    var tipoDecimal = parts[1];
+                    var tipo = parts[1];
 
                     // Agregar filas a la tabla RTF
                     rtfContent.Append(@"\trowd");
                     rtfContent.Append(@"\cell " + fecha);
                     rtfContent.Append(@"\cell " + estado);
-                    rtfContent.Append(@"\cell " + tipoDecimal);
+                    rtfContent.Append(@"\cell " + tipo);
                     rtfContent.Append(@"\cell " + folio + @"\row");
                 }
                 catch
@@ -1328,14 +1323,14 @@ namespace ElraRa
         private Tuple<bool, sbyte, string> GuardarDteHaciaGlobal(OfflineDataDto dto, string cadenaConexionGlobal)
         {
 
-            int n = 0;
+            int intentos = 0;
 
             string query = Queries.GuardarDteHaciaGlobal(Encrypter.Descifrar(dto.A));
 
             // Only SqlException is retried, up to MAXIMUM_TRY attempts with SLEEP_TIME between
             // them. With 5 attempts and 10000 ms that means at most four waits, about 40 seconds.
             // Any other exception returns at once with code -1.
-            while (Status != enumStatus.STOPPED && n < MAXIMUM_TRY)
+            while (Status != enumStatus.STOPPED && intentos < MAXIMUM_TRY)
             {
                 using (SqlConnection connection = new SqlConnection(cadenaConexionGlobal))
                 {
@@ -1368,21 +1363,21 @@ namespace ElraRa
                                 // for the return value.
                                 sbyte codeByte = (sbyte)code;
 
-                                string msg2 = (r.FieldCount > 2 && !r.IsDBNull(2))
+                                string mensaje = (r.FieldCount > 2 && !r.IsDBNull(2))
                                                 ? r.GetString(2)
                                                 : null;
 
                                 bool isSuccess = (code == 1 || code == 2);
 
-                                return Tuple.Create(isSuccess, codeByte, msg2);
+                                return Tuple.Create(isSuccess, codeByte, mensaje);
                             }
                         }
                     }
                     catch (SqlException rx)
                     {
-                        n++;
+                        intentos++;
 
-                        if (n >= MAXIMUM_TRY)
+                        if (intentos >= MAXIMUM_TRY)
                             return Tuple.Create(false, (sbyte)-1, "Se agotaron los reintentos SQL: " + rx.Message);
 
                         Thread.Sleep(SLEEP_TIME);
@@ -1405,14 +1400,14 @@ namespace ElraRa
         /// </summary>
         private bool CargarDto(Uri uri, out OfflineDataDto offlineDataDto, out string error)
         {
-            bool b = false;
+            bool cargado = false;
 
             try
             {
                 offlineDataDto = OfflineDataHandler.GetOfflineDataDto(uri, out error);
 
                 if (offlineDataDto != null)
-                    b = true;
+                    cargado = true;
             }
             catch (Exception ex)
             {
@@ -1420,7 +1415,7 @@ namespace ElraRa
                 offlineDataDto = null;
             }
 
-            return b;
+            return cargado;
         }
 
         private void NotifyByPushMessage(string msg)
@@ -1438,7 +1433,7 @@ namespace ElraRa
         /// six prefix parts they sit at indices 8 and 9. For example, "Ok;d;m;y;h;mi;p0;p1;33;1234"
         /// gives type 33 and folio 1234.
         /// </summary>
-        private object ObtenerUlimosEnvios()
+        private object ObtenerUltimosEnvios()
         {
             string lastSends = $"ESTADO      TIPO      FOLIO      FECHA\r\n";
 
@@ -1455,7 +1450,7 @@ namespace ElraRa
                 try
                 {
                     string estado = file.Name.Split(';')[0];
-                    int.TryParse(file.Name.Split(';')[8], out int tipoFolio);
+                    int.TryParse(file.Name.Split(';')[8], out int tipoDte);
                     long.TryParse(file.Name.Split(';')[9], out long folio);
 
                     // The year part holds only two digits and is rendered back with "yy", so the
@@ -1467,7 +1462,7 @@ namespace ElraRa
                                     int.Parse(file.Name.Split(';')[5]),
                                     0);
 
-                    lastSends += $"   {estado.PadRight(12)}{tipoFolio.ToString().PadRight(10)}{folio.ToString().PadRight(11,' ')}" +
+                    lastSends += $"   {estado.PadRight(12)}{tipoDte.ToString().PadRight(10)}{folio.ToString().PadRight(11,' ')}" +
                         lastWriteTime.ToString("dd-MM-yy HH:mm") + "\r\n";
                 }
                 catch { }
@@ -1613,14 +1608,14 @@ namespace ElraRa
         /// An existing key keeps its first connection. The file is rewritten only when a new key is
         /// added.
         /// </summary>
-        private void UpdateDictionaryConnectionsMasterDb(ref Dictionary<string, string> _dictMastersConnections, string cypherRut, string cypherConnection)
+        private void UpdateDictionaryConnectionsMasterDb(ref Dictionary<string, string> dictMastersConnections, string cypherRut, string cypherConnection)
         {
-            lock (_dictMastersConnections)
-            if (!_dictMastersConnections.ContainsKey(cypherRut))
+            lock (dictMastersConnections)
+            if (!dictMastersConnections.ContainsKey(cypherRut))
             {
-                _dictMastersConnections.Add(cypherRut, cypherConnection);
+                dictMastersConnections.Add(cypherRut, cypherConnection);
 
-                MasterConnectionsHandler.SaveAllLogConnections(this._pathLogConnectionsMasterDb, _dictMastersConnections);
+                MasterConnectionsHandler.SaveAllLogConnections(this._pathLogConnectionsMasterDb, dictMastersConnections);
             }
         }
          private void BtnConexion_Click(object sender, EventArgs e)
@@ -1648,9 +1643,8 @@ namespace ElraRa
 
         public void OcultarMenu()
         {
-            FrmMenuPrincipal frmMenuPrincipal = this;
-            frmMenuPrincipal.Hide();
-            frmMenuPrincipal.notifyIcon1.Visible = true;
+            this.Hide();
+            this.notifyIcon1.Visible = true;
         }
 
         /// <summary>

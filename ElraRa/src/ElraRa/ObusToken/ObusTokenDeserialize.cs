@@ -10,14 +10,13 @@ namespace ElraRa.ObusToken
 
             try{
                 if(t.Length>0){
-                     var tokenSinBearer = t.ToString().Substring("bearer ".Length);
-                    string t1 = tokenSinBearer;
+                     var tokenSinBearer = t.Substring("bearer ".Length);
 
                    
-                    ObusTokenV2ClientData client = ObusTokenV2ClientDataProvider.Get(t1);
+                    ObusTokenV2ClientData client = ObusTokenV2ClientDataProvider.Get(tokenSinBearer);
 
                     
-                    ObusTokenV2UserData user = ObusTokenV2UserDataProvider.Get(t1);
+                    ObusTokenV2UserData user = ObusTokenV2UserDataProvider.Get(tokenSinBearer);
                     resultado = user;
                 }
             }catch(System.Exception ex){

@@ -10,20 +10,20 @@ namespace ElraRa.Models.Services
 
         public static ObusTokenV2ClientData Get(string cleanToken)
         {
-            ObusTokenV2ClientData obusTokenV2MmClientData = null;
+            ObusTokenV2ClientData obusTokenV2ClientData = null;
 
             try
             {
                 if( !ObusTokenV2Converter.TryExtractPayload(cleanToken, out string payload) ) throw new Exception("No se pudo extraer payload.");
                 
-                obusTokenV2MmClientData = JsonConvert.DeserializeObject<ObusTokenV2ClientData>(payload);
+                obusTokenV2ClientData = JsonConvert.DeserializeObject<ObusTokenV2ClientData>(payload);
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception);
             }
 
-            return obusTokenV2MmClientData ?? new ObusTokenV2ClientData();
+            return obusTokenV2ClientData ?? new ObusTokenV2ClientData();
         }
 
     }
